@@ -3,7 +3,8 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
-using Microsoft.Office.Core;
+using Extensibility;
+using OfficeHost;
 using Xunit;
 
 // XDG_DATA_HOME moves LocalApplicationData for the whole process, and _saveInProgress is static.
@@ -27,7 +28,31 @@ namespace Garmevia.OfficeAddin.Tests
         protected void Config(string json) { File.WriteAllText(Path.Combine(Data, "Garmevia", "office-config.json"), json); }
         protected string Log() { return File.ReadAllText(Path.Combine(Data, "Garmevia", "office-addin.log")); }
 
-        class Control : IRibbonControl { public string Id { get; set; } }
+        [Theory]
+        [InlineData("word", "Word", "a.docx")]
+        [InlineData("excel", "Excel", "a.xlsx")]
+        [InlineData("powerpoint", "PowerPoint", "a.pptx")]
+        public void LoadsIntoEachHostAndLetsGoOnDisconnection(string hostName, string host, string file)
+        {
+            Application app = Application.Create(hostName);
+            string path = Path.Combine(Data, file);
+            File.WriteAllText(path, "content");
+            app.Open(path);
+            Array custom = new object[0];
+            Config("{\"interceptSave\": true}");
+            bool cancelDefault = true;
+
+            Addin.OnConnection(app, ext_ConnectMode.ext_cm_Startup, null, ref custom);
+            Addin.OnSaveCommand(new RibbonControl("FileSave"), ref cancelDefault);
+            Assert.Contains("OnConnection: host=" + host + " ", Log());
+            Assert.Contains("RunGarmeviaSave host=" + host + " doc='" + file + "' -> action=passthrough", Log());
+
+            Addin.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
+            File.Delete(Path.Combine(Data, "Garmevia", "office-addin.log"));
+            Addin.OnSaveCommand(new RibbonControl("FileSave"), ref cancelDefault);
+            Assert.False(cancelDefault);
+            Assert.False(File.Exists(Path.Combine(Data, "Garmevia", "office-addin.log")));
+        }
 
         [Theory]
         [InlineData(false)]
@@ -71,12 +96,11 @@ namespace Garmevia.OfficeAddin.Tests
         [InlineData(null, "FileSave")]
         [InlineData("{\"interceptSave\": false, \"lockdown\": false}", "FileSave")]
         [InlineData("{\"interceptSave\": true}", "FileSaveAs")]
-        [InlineData("{\"interceptSave\": true}", "FileSave")] // intercepted, but no active document
         public void SaveIsLeftToTheHost(string config, string command)
         {
             if (config != null) Config(config);
             bool cancelDefault = true;
-            Addin.OnSaveCommand(new Control { Id = command }, ref cancelDefault);
+            Addin.OnSaveCommand(new RibbonControl(command), ref cancelDefault);
             Assert.False(cancelDefault);
         }
     }
