@@ -2,7 +2,9 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
+using CompanionApp;
 using Extensibility;
 using OfficeHost;
 using Xunit;
@@ -14,19 +16,45 @@ namespace Garmevia.OfficeAddin.Tests
 {
     public class ConnectTests : IDisposable
     {
-        protected readonly string Data = Path.Combine(Path.GetTempPath(), "garmevia-test-" + Guid.NewGuid().ToString("N"));
-        protected readonly Connect Addin = new Connect();
+        readonly string _data = Path.Combine(Path.GetTempPath(), "garmevia-test-" + Guid.NewGuid().ToString("N"));
+        readonly Connect _addin = new Connect();
+        readonly StringWriter _companion = new StringWriter();
+        CompanionServer _server;
 
         public ConnectTests()
         {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data);
-            Directory.CreateDirectory(Path.Combine(Data, "Garmevia"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _data);
+            Directory.CreateDirectory(Path.Combine(_data, "Garmevia"));
         }
 
-        public void Dispose() { try { Directory.Delete(Data, true); } catch { } }
+        public void Dispose()
+        {
+            if (_server != null) _server.Dispose();
+            try { Directory.Delete(_data, true); } catch { }
+        }
 
-        protected void Config(string json) { File.WriteAllText(Path.Combine(Data, "Garmevia", "office-config.json"), json); }
-        protected string Log() { return File.ReadAllText(Path.Combine(Data, "Garmevia", "office-addin.log")); }
+        void Config(string json) { File.WriteAllText(Path.Combine(_data, "Garmevia", "office-config.json"), json); }
+        string Log() { return File.ReadAllText(Path.Combine(_data, "Garmevia", "office-addin.log")); }
+        string Storage(params string[] path) { return Path.Combine(_data, "storage", Path.Combine(path)); }
+        void StartCompanion(string action) { _server = new CompanionServer(Storage(), action, "clientes", "2026", _companion); }
+
+        // The host has the file open and the add-in loaded, as OfficeHost does.
+        Application Load(string hostName, string file)
+        {
+            Application app = Application.Create(hostName);
+            File.WriteAllText(Path.Combine(_data, file), "conteúdo");
+            app.Open(Path.Combine(_data, file));
+            Array custom = new object[0];
+            _addin.OnConnection(app, ext_ConnectMode.ext_cm_Startup, null, ref custom);
+            return app;
+        }
+
+        bool Save(string command)
+        {
+            bool cancelDefault = true;
+            _addin.OnSaveCommand(new RibbonControl(command), ref cancelDefault);
+            return cancelDefault;
+        }
 
         [Theory]
         [InlineData("word", "Word", "a.docx")]
@@ -34,24 +62,17 @@ namespace Garmevia.OfficeAddin.Tests
         [InlineData("powerpoint", "PowerPoint", "a.pptx")]
         public void LoadsIntoEachHostAndLetsGoOnDisconnection(string hostName, string host, string file)
         {
-            Application app = Application.Create(hostName);
-            string path = Path.Combine(Data, file);
-            File.WriteAllText(path, "content");
-            app.Open(path);
-            Array custom = new object[0];
             Config("{\"interceptSave\": true}");
-            bool cancelDefault = true;
-
-            Addin.OnConnection(app, ext_ConnectMode.ext_cm_Startup, null, ref custom);
-            Addin.OnSaveCommand(new RibbonControl("FileSave"), ref cancelDefault);
+            Load(hostName, file);
+            Save("FileSave");
             Assert.Contains("OnConnection: host=" + host + " ", Log());
             Assert.Contains("RunGarmeviaSave host=" + host + " doc='" + file + "' -> action=passthrough", Log());
 
-            Addin.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
-            File.Delete(Path.Combine(Data, "Garmevia", "office-addin.log"));
-            Addin.OnSaveCommand(new RibbonControl("FileSave"), ref cancelDefault);
-            Assert.False(cancelDefault);
-            Assert.False(File.Exists(Path.Combine(Data, "Garmevia", "office-addin.log")));
+            Array custom = new object[0];
+            _addin.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
+            File.Delete(Path.Combine(_data, "Garmevia", "office-addin.log"));
+            Assert.False(Save("FileSave"));
+            Assert.False(File.Exists(Path.Combine(_data, "Garmevia", "office-addin.log")));
         }
 
         [Theory]
@@ -60,7 +81,7 @@ namespace Garmevia.OfficeAddin.Tests
         public void RibbonRepurposesSaveAndHidesTabSaveOnlyUnderLockdown(bool lockdown)
         {
             Config("{\"lockdown\": " + (lockdown ? "true" : "false") + "}");
-            XDocument ui = XDocument.Parse(Addin.GetCustomUI("Microsoft.Word.Document"));
+            XDocument ui = XDocument.Parse(_addin.GetCustomUI("Microsoft.Word.Document"));
             var all = ui.Descendants().ToList();
             Assert.Equal(new[] { "OnSaveCommand", "OnSaveCommand" },
                 all.Where(e => e.Name.LocalName == "command").Select(e => (string)e.Attribute("onAction")));
@@ -77,7 +98,7 @@ namespace Garmevia.OfficeAddin.Tests
         public void ButtonIsVisibleWithAddButtonOrLockdown(string config, bool visible)
         {
             if (config != null) Config(config);
-            Assert.Equal(visible, Addin.OnGetGarmeviaButtonVisible(null));
+            Assert.Equal(visible, _addin.OnGetGarmeviaButtonVisible(null));
         }
 
         [Fact]
@@ -89,19 +110,72 @@ namespace Garmevia.OfficeAddin.Tests
             using (Image logo = Image.FromStream(s))
                 Assert.True(logo.Width > 0);
             // Under Mono the AxHost conversion is not implemented: the callback logs and returns null.
-            Addin.OnGetGarmeviaImage(null);
+            _addin.OnGetGarmeviaImage(null);
         }
 
         [Theory]
-        [InlineData(null, "FileSave")]
-        [InlineData("{\"interceptSave\": false, \"lockdown\": false}", "FileSave")]
-        [InlineData("{\"interceptSave\": true}", "FileSaveAs")]
-        public void SaveIsLeftToTheHost(string config, string command)
+        [InlineData(null, "FileSave", "saveas", false)]
+        [InlineData("{\"interceptSave\": false, \"lockdown\": false}", "FileSave", "saveas", false)]
+        [InlineData("{\"interceptSave\": true}", "FileSaveAs", "saveas", false)]
+        [InlineData("{\"interceptSave\": true}", "FileSave", "saveas", true)]
+        [InlineData("{\"lockdown\": true}", "FileSave", "saveas", true)]
+        [InlineData("{\"lockdown\": true}", "FileSaveAs", "saveas", true)]
+        [InlineData("{\"interceptSave\": true}", "FileSave", "passthrough", false)]
+        [InlineData("{\"interceptSave\": true}", "FileSave", null, false)] // no companion app: no ipc.json
+        public void SaveIsTakenOverOnlyWhenConfigAndCompanionAppSaySo(string config, string command, string action, bool takenOver)
         {
             if (config != null) Config(config);
-            bool cancelDefault = true;
-            Addin.OnSaveCommand(new RibbonControl(command), ref cancelDefault);
-            Assert.False(cancelDefault);
+            if (action != null) StartCompanion(action);
+            Application app = Load("word", "a.docx");
+            Assert.Equal(takenOver, Save(command));
+            Assert.Equal(takenOver, File.Exists(Storage("clientes", "2026", "a.docx")));
+            Assert.Equal(takenOver, app.Active == null);
+        }
+
+        // The name has an accent, quotes and a backslash, which must reach the companion app unchanged.
+        [Theory]
+        [InlineData("word", "Relatório \"final\" \\ 1.docx")]
+        [InlineData("excel", "Planilha \"março\" \\ 1.xlsx")]
+        [InlineData("powerpoint", "Apresentação \"nova\" \\ 1.pptx")]
+        public void SaveAsUploadsATempCopyInEachHost(string hostName, string file)
+        {
+            Config("{\"interceptSave\": true}");
+            StartCompanion("saveas");
+            Application app = Load(hostName, file);
+            Assert.True(Save("FileSave"));
+            Assert.Contains("save-target: app=" + hostName + " source=command fileName=" + file + " ", _companion.ToString());
+            Assert.Equal("conteúdo", File.ReadAllText(Storage("clientes", "2026", file)));
+            string temp = Regex.Match(Log(), "SaveAs OK: (.*)").Groups[1].Value.Trim();
+            Assert.Equal(file, Path.GetFileName(temp));
+            Assert.False(File.Exists(temp));
+            Assert.Null(app.Active); // closed; under Mono the ofe link cannot reopen it
+        }
+
+        [Theory]
+        [InlineData("word", "a.docx")]
+        [InlineData("excel", "a.xlsx")]
+        [InlineData("powerpoint", "a.pptx")]
+        public void FailedUploadReopensTheTempCopyInEachHost(string hostName, string file)
+        {
+            Config("{\"interceptSave\": true}");
+            File.WriteAllText(Path.Combine(_data, "storage"), "a file where the storage folder should be");
+            StartCompanion("saveas");
+            Application app = Load(hostName, file);
+            Assert.True(Save("FileSave"));
+            Assert.Contains("office-upload failed", _companion.ToString());
+            Assert.Equal(Regex.Match(Log(), "SaveAs OK: (.*)").Groups[1].Value.Trim(), app.Active.FullName);
+            Assert.Equal("conteúdo", File.ReadAllText(app.Active.FullName));
+        }
+
+        [Fact]
+        public void BackstageButtonAsksAsButtonAndSaveAsCommand()
+        {
+            Config("{\"interceptSave\": true}");
+            StartCompanion("passthrough");
+            Load("word", "a.docx");
+            _addin.OnGarmeviaSaveBackstage(new RibbonControl("GarmeviaSaveAs"));
+            Save("FileSave");
+            Assert.Matches("source=button.*\n.*source=command", _companion.ToString());
         }
     }
 }
