@@ -35,6 +35,7 @@ namespace Garmevia.OfficeAddin.Tests
 
         void Config(string json) { File.WriteAllText(Path.Combine(_data, "Garmevia", "office-config.json"), json); }
         string Log() { return File.ReadAllText(Path.Combine(_data, "Garmevia", "office-addin.log")); }
+        string TempCopy() { return Regex.Match(Log(), "SaveAs OK: (.*)").Groups[1].Value.Trim(); }
         string Storage(params string[] path) { return Path.Combine(_data, "storage", Path.Combine(path)); }
         void StartCompanion(string action) { _server = new CompanionServer(Storage(), action, "clientes", "2026", _companion); }
 
@@ -109,8 +110,9 @@ namespace Garmevia.OfficeAddin.Tests
             using (Stream s = asm.GetManifestResourceStream(name))
             using (Image logo = Image.FromStream(s))
                 Assert.True(logo.Width > 0);
-            // Under Mono the AxHost conversion is not implemented: the callback logs and returns null.
-            _addin.OnGetGarmeviaImage(null);
+            // The callback finds the logo too; under Mono its AxHost conversion then fails and is logged.
+            Assert.Null(_addin.OnGetGarmeviaImage(null));
+            Assert.Contains("OnGetGarmeviaImage erro: COM/ActiveX support is not implemented", Log());
         }
 
         [Theory]
@@ -145,9 +147,8 @@ namespace Garmevia.OfficeAddin.Tests
             Assert.True(Save("FileSave"));
             Assert.Contains("save-target: app=" + hostName + " source=command fileName=" + file + " ", _companion.ToString());
             Assert.Equal("conteúdo", File.ReadAllText(Storage("clientes", "2026", file)));
-            string temp = Regex.Match(Log(), "SaveAs OK: (.*)").Groups[1].Value.Trim();
-            Assert.Equal(file, Path.GetFileName(temp));
-            Assert.False(File.Exists(temp));
+            Assert.Equal(file, Path.GetFileName(TempCopy()));
+            Assert.False(File.Exists(TempCopy()));
             Assert.Null(app.Active); // closed; under Mono the ofe link cannot reopen it
         }
 
@@ -163,7 +164,7 @@ namespace Garmevia.OfficeAddin.Tests
             Application app = Load(hostName, file);
             Assert.True(Save("FileSave"));
             Assert.Contains("office-upload failed", _companion.ToString());
-            Assert.Equal(Regex.Match(Log(), "SaveAs OK: (.*)").Groups[1].Value.Trim(), app.Active.FullName);
+            Assert.Equal(TempCopy(), app.Active.FullName);
             Assert.Equal("conteúdo", File.ReadAllText(app.Active.FullName));
         }
 
