@@ -43,13 +43,13 @@ namespace Garmevia.OfficeAddin
         // Descobre o host pela propriedade disponível (COM late binding).
         static OfficeHost DetectHost(object application)
         {
-            object app = application;
+            dynamic app = application;
             // The order matters. Each probe succeeds only if the late-bound property exists on the
             // host object, and the first success decides the host. Whatever throws is swallowed,
             // and the next probe is tried.
-            try { dynamic d = app; var _p = d.Presentations; return OfficeHost.PowerPoint; } catch { }
-            try { dynamic d = app; var _w = d.Workbooks; return OfficeHost.Excel; } catch { }
-            try { dynamic d = app; var _d = d.Documents; return OfficeHost.Word; } catch { }
+            try { _ = app.Presentations; return OfficeHost.PowerPoint; } catch { }
+            try { _ = app.Workbooks; return OfficeHost.Excel; } catch { }
+            try { _ = app.Documents; return OfficeHost.Word; } catch { }
             return OfficeHost.Unknown;
         }
         /// <summary>
