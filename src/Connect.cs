@@ -72,12 +72,12 @@ namespace Garmevia.OfficeAddin
             // FileSave/FileSaveAs passam por OnSaveCommand; no Backstage entra o botão
             // "Salvar no Garmevia" logo após o Salvar (visível via OnGetGarmeviaButtonVisible).
             // Com lockdown, a aba TabSave do Backstage é ocultada.
-            string all = cfg.Lockdown ? "<tab idMso=\"TabSave\" visible=\"false\"/>" : "";
-            string bt = "<button id=\"GarmeviaSaveAs\" label=\"Salvar no Garmevia\" getImage=\"OnGetGarmeviaImage\" getVisible=\"OnGetGarmeviaButtonVisible\" insertAfterMso=\"FileSave\" onAction=\"OnGarmeviaSaveBackstage\" isDefinitive=\"true\"/>";
+            string saveTab = cfg.Lockdown ? "<tab idMso=\"TabSave\" visible=\"false\"/>" : "";
+            string button = "<button id=\"GarmeviaSaveAs\" label=\"Salvar no Garmevia\" getImage=\"OnGetGarmeviaImage\" getVisible=\"OnGetGarmeviaButtonVisible\" insertAfterMso=\"FileSave\" onAction=\"OnGarmeviaSaveBackstage\" isDefinitive=\"true\"/>";
             return "<customUI xmlns=\"http://schemas.microsoft.com/office/2009/07/customui\"><commands>" +
                    "<command idMso=\"FileSave\" onAction=\"OnSaveCommand\"/>" +
                    "<command idMso=\"FileSaveAs\" onAction=\"OnSaveCommand\"/>" +
-                   "</commands><backstage>" + all + bt + "</backstage></customUI>";
+                   "</commands><backstage>" + saveTab + button + "</backstage></customUI>";
         }
 
         // Botão "Salvar no Garmevia" no Backstage, logo abaixo do Salvar,
